@@ -1,0 +1,79 @@
+using Latch.Core.Diagnostics;
+using Latch.Core.Licensing;
+using Microsoft.Extensions.Logging;
+using System.Diagnostics;
+using System.Security.Principal;
+
+namespace Latch.Tray;
+
+internal static class Program
+{
+    // A second tray would race the first for credential prompts on the same
+    // token cache.
+    private const string SingleInstanceMutex = @"Local\Latch.Tray";
+
+    [STAThread]
+    private static void Main()
+    {
+        // Local\ scopes the mutex to the session, so other users' sessions each run their own
+        // tray.
+        using var guard = new Mutex(initiallyOwned: true, SingleInstanceMutex, out var created);
+        if (!created)
+        {
+            return;
+        }
+
+        using ILoggerFactory loggerFactory = LoggerFactory.Create(b => b
+            .SetMinimumLevel(LogLevel.Debug)
+            .AddProvider(new FileLoggerProvider()));
+        var log = loggerFactory.CreateLogger("Latch.Tray");
+
+        log.LogInformation("Tray starting as {User} (elevated={Elevated})",
+            Environment.UserName, IsElevated());
+
+        ApplicationConfiguration.Initialize();
+
+        // Exceptions on the UI thread are logged, then the tray exits.
+        Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+        Application.ThreadException += (_, e) =>
+        {
+            log.LogCritical(e.Exception, "Tray failed");
+            // Trace as well, in case the file logger itself is what failed.
+            Trace.TraceError("Tray failed: {0}", e.Exception);
+            Application.Exit();
+        };
+
+        // Load fills PrecedenceExplanation and LastLoadFailure, so both are read only after it.
+        var options = AgentOptions.Load();
+        log.LogInformation("Agent config: {Precedence}", AgentOptions.PrecedenceExplanation);
+        var loadFailure = AgentOptions.LastLoadFailure;
+        if (loadFailure is not null)
+        {
+            log.LogWarning("A configuration source could not be read: {Failure}", loadFailure);
+        }
+
+        var agent = new PlatformAgent(loggerFactory.CreateLogger<PlatformAgent>());
+        var signIn = new SpoSignIn(options, agent, loggerFactory);
+        // Recovery is set after construction because the sign-in needs the agent and the agent
+        // needs its recovery.
+        agent.SetRecovery(signIn.RecoverAsync);
+
+        Application.Run(new TrayApplication(agent, signIn, loggerFactory));
+    }
+
+    /// <summary>
+    /// Elevation is only logged; any failure to read it reports false rather than stopping startup.
+    /// </summary>
+    private static bool IsElevated()
+    {
+        try
+        {
+            using var identity = WindowsIdentity.GetCurrent();
+            return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+        }
+        catch
+        {
+            return false;
+        }
+    }
+}

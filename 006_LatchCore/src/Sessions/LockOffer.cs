@@ -1,0 +1,1 @@
+namespace Latch.Core.Sessions;
