@@ -33,7 +33,8 @@ public static class LatchPipe
     {
         // leaveOpen keeps the pipe alive after enumeration ends, since the caller owns and
         // disposes it.
-        using var reader = new StreamReader(stream, Encoding.UTF8, leaveOpen: true);
+        using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true,
+            bufferSize: 1024, leaveOpen: true);
         while (!ct.IsCancellationRequested)
         {
             var line = await reader.ReadLineAsync(ct).ConfigureAwait(false);

@@ -48,7 +48,7 @@ public sealed class LatchPipeClient : IAsyncDisposable
                 ConnectionChanged?.Invoke(true);
                 // Disposes the pipe on every exit from this iteration, including when the read
                 // loop ends normally.
-                await using var streamScope = stream.ConfigureAwait(false);
+                using var streamScope = stream;
 
                 // Announce ourselves so the service immediately pushes the live status.
                 _ = SendAsync(new RequestStatus(), ct);

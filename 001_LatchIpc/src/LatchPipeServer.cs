@@ -84,15 +84,7 @@ public sealed class LatchPipeServer : IAsyncDisposable
             NamedPipeServerStream? stream = null;
             try
             {
-                stream = NamedPipeServerStreamAcl.Create(
-                    "latch.service",
-                    PipeDirection.InOut,
-                    MaxInstances,
-                    PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous,
-                    inBufferSize: 64 * 1024,
-                    outBufferSize: 64 * 1024,
-                    CreateSecurity());
+                stream = CreateStream();
                 await stream.WaitForConnectionAsync(ct).ConfigureAwait(false);
                 // Each connection is served without awaiting, so the loop returns to listening at
                 // once; ServeAsync catches its own failures, so the discarded task never faults
@@ -148,7 +140,7 @@ public sealed class LatchPipeServer : IAsyncDisposable
                     // arrive.
                     if (_pending.TryGetValue(response.RequestId, out var pending)
                         && string.Equals(pending.UserSid, userSid, StringComparison.OrdinalIgnoreCase)
-                        && _pending.TryRemove(new KeyValuePair<string, (string UserSid, TaskCompletionSource<PlatformResponse> Completion)>(response.RequestId, pending)))
+                        && ((ICollection<KeyValuePair<string, (string UserSid, TaskCompletionSource<PlatformResponse> Completion)>>)_pending).Remove(new KeyValuePair<string, (string UserSid, TaskCompletionSource<PlatformResponse> Completion)>(response.RequestId, pending)))
                         pending.Completion.TrySetResult(response);
                     else
                         _log.LogWarning("Ignored a response from {Sid} that matches none of its pending requests", userSid);
@@ -188,11 +180,39 @@ public sealed class LatchPipeServer : IAsyncDisposable
         }
     }
 
+    private static NamedPipeServerStream CreateStream()
+    {
+#if NET
+        // Off Windows the pipe is a Unix socket with no ACL to set; the peer's account is still
+        // established by the kernel.
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream(LatchPipe.PipeName, PipeDirection.InOut, MaxInstances,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 64 * 1024, 64 * 1024);
+        return NamedPipeServerStreamAcl.Create(
+                    "latch.service",
+                    PipeDirection.InOut,
+                    MaxInstances,
+                    PipeTransmissionMode.Byte,
+                    PipeOptions.Asynchronous,
+                    inBufferSize: 64 * 1024,
+                    outBufferSize: 64 * 1024,
+                    CreateSecurity());
+#else
+        return new NamedPipeServerStream(LatchPipe.PipeName, PipeDirection.InOut, MaxInstances,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 64 * 1024, 64 * 1024, CreateSecurity());
+#endif
+    }
+
     // Impersonation resolves the client identity the kernel established.
     private string? GetClientSid(NamedPipeServerStream stream)
     {
         try
         {
+#if NET
+            // Off Windows there is no SID: the peer's account name stands in for it.
+            if (!OperatingSystem.IsWindows())
+                return stream.GetImpersonationUserName();
+#endif
             string? sid = null;
             // RunAsClient reverts the impersonation afterwards — no bookkeeping here.
             stream.RunAsClient(new PipeStreamImpersonationWorker(() =>

@@ -84,25 +84,25 @@ public sealed class EtwFileEventSource(
 
     public CaptureStatistics Statistics => new(
         EventsSeen: Interlocked.Read(ref _seen),
-        Emitted: Interlocked.Read(ref _emitted),
-        Unresolved: Interlocked.Read(ref _unresolved),
-        Dropped: Interlocked.Read(ref _dropped) + (_session?.EventsLost ?? 0),
-        TrackedObjects: _files.Count,
-        MapEvictions: _files.Evictions,
-        MapSkips: _files.Skipped,
+        EventsEmitted: Interlocked.Read(ref _emitted),
+        PathsUnresolved: Interlocked.Read(ref _unresolved),
+        EventsLost: Interlocked.Read(ref _dropped) + (_session?.EventsLost ?? 0),
+        FileObjectsTracked: _files.Count,
+        FileObjectEvictions: _files.Evictions,
+        FileObjectsSkipped: _files.Skipped,
         RecycledProcessIds: _processes.RecycledProcessIds,
-        CrossUserLookups: _files.CrossUserLookups,
-        LatencyStartedAfterEvent: _processes.StartedAfterEvent,
-        LatencyStartedAfterWithinTolerance: _processes.StartedAfterWithinTolerance,
-        LatencyWorstStartedAfterEventMs: _processes.WorstStartedAfterMs,
-        LatencyPinned: _processes.Pinned,
-        LatencyUnpinned: _processes.UnpinnedResolutions,
-        OutOfOrderEvents: Interlocked.Read(ref _outOfOrder),
-        LatencyWorstOutOfOrderMs: Interlocked.Read(ref _worstOutOfOrderMs),
+        CrossUserObjectLookups: _files.CrossUserLookups,
+        StartedAfterEvent: _processes.StartedAfterEvent,
+        StartedAfterWithinTolerance: _processes.StartedAfterWithinTolerance,
+        WorstStartedAfterMs: _processes.WorstStartedAfterMs,
+        ProcessIdsPinned: _processes.Pinned,
+        UnpinnedProcessLookups: _processes.UnpinnedResolutions,
+        EventsOutOfOrder: Interlocked.Read(ref _outOfOrder),
+        WorstOutOfOrderMs: Interlocked.Read(ref _worstOutOfOrderMs),
         UnnamedCreates: _files.UnnamedCreates,
         LateCreates: _files.LateCreates,
         LookupsBeforeCreate: _files.LookupsBeforeCreate,
-        ServiceLookups: _files.ServiceLookups);
+        ServiceIdentityLookups: _files.ServiceLookups);
 
     public IAsyncEnumerable<FileEvent> ReadAsync(CancellationToken ct)
     {
@@ -287,7 +287,7 @@ public sealed class EtwFileEventSource(
             dosPath = _paths.ToDosPath(ntPath);
             // The raw name is still recorded even when it maps to no drive letter, so later
             // unnamed events on this object at least recover the raw path.
-            source = dosPath is null ? PathSource.None : PathSource.FileName;
+            source = dosPath is null ? PathSource.None : PathSource.Payload;
 
             // Remember the name against the FileObject so later events that carry none still resolve.
             if (fileObject != 0)
@@ -308,7 +308,7 @@ public sealed class EtwFileEventSource(
         {
             ntPath = seen.RawPath;
             dosPath = seen.DosPath;
-            source = dosPath is null ? PathSource.None : PathSource.FileObject;
+            source = dosPath is null ? PathSource.None : PathSource.ObjectMap;
         }
         else
         {
@@ -333,7 +333,7 @@ public sealed class EtwFileEventSource(
             else
             {
                 // A rename carries its own destination. Take it over the FileObject-derived path.
-                source = PathSource.FileName;
+                source = PathSource.Payload;
             }
         }
 
@@ -356,15 +356,15 @@ public sealed class EtwFileEventSource(
 
         var fileEvent = new FileEvent(
             Kind: kind.Value,
-            Time: data.TimeStamp,
+            Timestamp: data.TimeStamp,
             Path: dosPath,
             RawPath: ntPath,
-            DestinationPath: dest,
+            TargetPath: dest,
             ProcessId: data.ProcessID,
             ProcessName: process.Name,
             SessionId: process.SessionId,
             UserSid: process.UserSid,
-            Source: source);
+            PathSource: source);
 
         if (_channel.Writer.TryWrite(fileEvent))
         {
@@ -392,8 +392,8 @@ public sealed class EtwFileEventSource(
             "Write" => FileEventKind.Write,
             "RenamePath" => FileEventKind.RenamePath,
 
-            // Both spellings map to SetInformation.
-            "SetInformation" or "SetInfo" => FileEventKind.SetInformation,
+            // Both spellings map to SetInfo.
+            "SetInformation" or "SetInfo" => FileEventKind.SetInfo,
 
             "DeletePath" => FileEventKind.DeletePath,
 

@@ -50,7 +50,7 @@ internal class Program
 
         // Before anything below reads the options: managed policy is applied
         // to the loaded values first.
-        policyWatcher.Refresh(applyNow: true);
+        policyWatcher.Refresh(initial: true);
 
         // Initialised before the host starts, so the schema exists before any hosted service can
         // touch the lock store.
@@ -127,7 +127,7 @@ internal class Program
             sp.GetRequiredService<ILatchNotifier>(),
             TimeProvider.System,
             sp.GetRequiredService<ILogger<SessionManager>>(),
-            localState: null,
+            localFiles: null,
             sp.GetRequiredService<ILockStore>(),
             configurationStore,
             sp.GetRequiredService<IProtectionHistory>(),

@@ -126,8 +126,8 @@ public sealed class LatchOptions
             next = next with { UnknownProcessPolicy = null };
         }
         else if (next.UnknownProcessPolicy is null
-            && next.AlwaysExcludedProcesses.Count == 0
-            && Policy.AlwaysExcludedProcesses.Count == 0
+            && next.AdditionalExcludedProcesses.Count == 0
+            && Policy.AdditionalExcludedProcesses.Count == 0
             && (Policy.UnknownProcessPolicy ?? UnknownProcessPolicy)
                 is UnknownProcessPolicy.Lock)
         {
@@ -139,7 +139,7 @@ public sealed class LatchOptions
                 "the managed policy, or leave alwaysExcludedProcesses " +
                 "empty");
             // This resets the managed list to empty.
-            next = next with { AlwaysExcludedProcesses = [] };
+            next = next with { AdditionalExcludedProcesses = new HashSet<string>(StringComparer.OrdinalIgnoreCase) };
         }
 
         // When nothing differs, Policy keeps its existing instance and the caller is told there is
@@ -306,7 +306,7 @@ public sealed class LatchOptions
         new(
             ApplicationName: "AutoCAD",
             DocumentExtensions: [".dwg"],
-            SidecarPatterns: ["~$*"])
+            SidecarPatterns: ["~${file}"])
     ];
 
     /// <summary>
@@ -363,7 +363,7 @@ public sealed class LatchOptions
     /// <summary>
     /// When the agent is started for you.
     /// </summary>
-    public AgentAutoStart AgentAutoStart { get; set; } = AgentAutoStart.Login;
+    public AgentAutoStart AgentAutoStart { get; set; } = AgentAutoStart.Always;
 
     /// <summary>
     /// The address the notice-and-link update check consults. Other

@@ -45,9 +45,10 @@ public sealed class DetectionRules
         _syncRoots = syncRoots;
         _rootOwnerOf = rootOwnerOf;
         // Patterns are compiled once here, so an invalid pattern in the options throws at
-        // construction and not per event.
+        // construction and not per event. They are file-name globs: '*' is any run, '?' one character.
         _excludedNamePatterns = options.ExcludedNamePatterns
-            .Select(p => new Regex(p, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
+            .Select(p => new Regex("^" + Regex.Escape(p).Replace(@"\*", ".*").Replace(@"\?", ".") + "$",
+                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
             .ToList();
     }
 
@@ -190,9 +191,9 @@ public sealed class DetectionRules
     {
         var extension = WindowsPath.GetExtension(path);
         var fileName = WindowsPath.GetFileName(path);
-        // Under LatchPackagedCoAuthoring, co-authoring formats are refused before any exclusion
+        // Under Exclude, co-authoring formats are refused before any exclusion
         // list, so CoAuthoringFormat takes precedence over DerivativeFile.
-        if (_options.EffectiveOfficeFormatPolicy == OfficeFormatPolicy.LatchPackagedCoAuthoring &&
+        if (_options.EffectiveOfficeFormatPolicy == OfficeFormatPolicy.Exclude &&
             LatchOptions.CoAuthoringFormats.Contains(extension))
         {
             reason = IgnoreReason.CoAuthoringFormat;

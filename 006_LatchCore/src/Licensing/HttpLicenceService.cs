@@ -80,8 +80,7 @@ public sealed class HttpLicenceService : ILicenceService
             // message is passed on.
             if (!response.IsSuccessStatusCode)
             {
-                return new LicenceAnswer(
-                    null, Decided: false,
+                return new LicenceAnswer.Unreachable(
                     await ReadErrorAsync(response, link.Token).ConfigureAwait(false));
             }
 
@@ -92,23 +91,22 @@ public sealed class HttpLicenceService : ILicenceService
             // answer rather than as a refusal.
             if (reply is not { } body)
             {
-                return new LicenceAnswer(null, Decided: false, "no licence");
+                return new LicenceAnswer.Unreachable("no licence");
             }
 
             // A readable reply without an entitlement is a decision: the service was reached and
-            // said no, so Decided is true unlike the transport failures below.
+            // said no, so it is Answered, unlike the transport failures below.
             if (body.Entitlement is not { } granted)
             {
-                return new LicenceAnswer(
-                    null, Decided: true,
+                return new LicenceAnswer.Answered(
+                    null,
                     body.Detail ?? body.Error?.Message ?? "not entitled");
             }
 
             // A missing kind becomes an empty string, which is never the trial kind and so falls
             // to the generic treatment; a missing expiry means the entitlement does not run out.
-            return new LicenceAnswer(
+            return new LicenceAnswer.Answered(
                 new Entitlement(granted.Kind ?? string.Empty, granted.ExpiresAt),
-                Decided: true,
                 body.Detail);
         }
         catch (HttpRequestException ex)
@@ -116,33 +114,33 @@ public sealed class HttpLicenceService : ILicenceService
             // Offline, DNS failure or TLS failure. Without a trustworthy
             // answer, the client keeps its last decision.
             _log.LogDebug(ex, "Licence service did not complete an exchange");
-            return new LicenceAnswer(null, Decided: false, "no licence");
+            return new LicenceAnswer.Unreachable("no licence");
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
             // Our own clock running out, not the caller giving up, and
             // exactly what offline looks like.
             _log.LogDebug("Licence service did not answer in time");
-            return new LicenceAnswer(null, Decided: false, "no licence");
+            return new LicenceAnswer.Unreachable("no licence");
         }
         catch (ArgumentException ex)
         {
             // Covers an endpoint or payload the HTTP stack rejects before sending; still counted
             // as no answer, never as a grant.
             _log.LogWarning(ex, "Licence service request was malformed");
-            return new LicenceAnswer(null, Decided: false, "no licence");
+            return new LicenceAnswer.Unreachable("no licence");
         }
         catch (JsonException ex)
         {
             _log.LogWarning(ex, "Licence service reply was not readable");
-            return new LicenceAnswer(null, Decided: false, "no licence");
+            return new LicenceAnswer.Unreachable("no licence");
         }
         catch (IOException ex)
         {
             // A connection dropping mid-body can surface as IOException rather than
             // HttpRequestException.
             _log.LogDebug(ex, "Licence service response could not be read");
-            return new LicenceAnswer(null, Decided: false, "no licence");
+            return new LicenceAnswer.Unreachable("no licence");
         }
     }
 

@@ -1,5 +1,3 @@
-using Latch.Core.Transport;
-
 namespace Latch.Core.Licensing;
 
 /// <summary>
@@ -8,10 +6,16 @@ namespace Latch.Core.Licensing;
 /// </summary>
 /// <remarks>
 /// A null answer here means nothing has been cached, which is not a service that said no.
+/// <para>
+/// The one record a machine keeps across restarts — the key and the last signed answer under it.
+/// Injected rather than written to the registry inside <see cref="LicenceManager"/> so the grace
+/// rules are exercised against a plain object and <c>HKLM</c> is touched in exactly one place.
+/// </para>
 /// </remarks>
 public interface ILicenceCache
 {
     /// <summary>The last thing the service said, or null if there has never been an answer.</summary>
+    /// <remarks>Null when no answer has ever been signed on this machine.</remarks>
     LicenceCheck? LastAnswer { get; }
 
     /// <summary>
@@ -21,12 +25,20 @@ public interface ILicenceCache
     string? LicenceKey { get; }
 
     /// <summary>Remember an answer. Keeps the key already cached.</summary>
+    /// <remarks>
+    /// Written even for <see cref="LicenceVerdict.GraceExpired"/> and
+    /// <see cref="LicenceVerdict.Refused"/>, because only the signed server answer can open an offline
+    /// window again — there is no other path back to good state without a connection.
+    /// </remarks>
     void SaveAnswer(LicenceCheck answer);
 
     /// <summary>
     /// Remember a licence key, and forget the answer cached under the old one -- an answer about
     /// one key is not an answer about another.
     /// </summary>
+    /// <remarks>
+    /// Persists the licence key; it is not derived from the answer.
+    /// </remarks>
     void SaveKey(string? key);
 }
 

@@ -13,8 +13,8 @@ public abstract record LicenceAnswer
     /// </summary>
     protected LicenceAnswer() { }
 
-    /// <summary>The service answered.</summary>
-    public sealed record Answered(Entitlement Entitlement, string? Detail = null)
+    /// <summary>The service answered. A refusal is an answer with no entitlement.</summary>
+    public sealed record Answered(Entitlement? Entitlement, string? Detail = null)
         : LicenceAnswer;
 
     /// <summary>The service could not be reached. The caller's cached answer still stands.</summary>

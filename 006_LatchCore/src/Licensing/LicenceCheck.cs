@@ -9,6 +9,6 @@ namespace Latch.Core.Licensing;
 /// and being allowed to fail.
 /// </summary>
 public sealed record LicenceCheck(
-    Entitlement Entitlement,
+    Entitlement? Entitlement,
     DateTimeOffset CheckedAt,
     string? Detail = null);

@@ -26,8 +26,8 @@ public sealed record ProtectionEvent(
     string ProcessName)
 {
     /// <summary>
-    /// ProtectionLapsed still counts: the session was covered for part of its life, which is what
+    /// Discarded still counts: the session was covered for part of its life, which is what
     /// the scorecard measures.
     /// </summary>
-    public bool WasProtected => Outcome is ProtectionOutcome.Protected or ProtectionOutcome.ProtectionLapsed;
+    public bool WasProtected => Outcome is ProtectionOutcome.CheckedIn or ProtectionOutcome.Discarded;
 }

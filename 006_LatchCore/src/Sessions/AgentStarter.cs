@@ -95,7 +95,7 @@ public sealed class AgentStarter
     {
         // Off returns before any state is read or written, so attempts and notes stay as they
         // were.
-        if (_options.EffectiveAgentAutoStart is AgentAutoStart.Off)
+        if (_options.EffectiveAgentAutoStart is AgentAutoStart.Never)
         {
             return 0;
         }

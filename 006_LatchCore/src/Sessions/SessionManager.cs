@@ -154,7 +154,7 @@ public sealed class SessionManager
     /// </summary>
     public async Task HandleAsync(DetectionOutcome outcome, CancellationToken ct = default)
     {
-        if (outcome.Kind == DetectionOutcomeKind.Ignored || outcome.DocumentPath is null) return;
+        if (outcome.Kind == DetectionOutcomeKind.Ignore || outcome.DocumentPath is null) return;
 
         // A paused user's events are not acted on at all.
         if (IsPaused(outcome.Event.UserSid)) return;
@@ -398,7 +398,7 @@ public sealed class SessionManager
 
         switch (response)
         {
-            case OfferResponse.Ignored:
+            case OfferResponse.Unanswered:
                 // No lock and no record.
                 _sessions.TryRemove(key, out _);
                 break;

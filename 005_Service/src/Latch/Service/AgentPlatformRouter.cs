@@ -1,8 +1,6 @@
 // Resolves an ISyncPlatform for a pathname's owner rather than for the session.
 
 using Latch.Core.Platforms;
-using Latch.Core.Platforms.Cloud;
-using Latch.Core.Scanning;
 using Latch.Ipc;
 using Microsoft.Extensions.Logging;
 
@@ -65,7 +63,7 @@ public sealed class RemoteAgentPlatform : ISyncPlatform
 
     public string Id { get; }
 
-    public LockModel LockModel => LockModel.Windows;
+    public LockModel LockModel => LockModel.VersionedCheckout;
 
     public bool RequiresUploadConfirmation => true;
 
@@ -103,26 +101,26 @@ public sealed class RemoteAgentPlatform : ISyncPlatform
         var response = await SendAsync(new PlatformRequest(_pipe.NextRequestId(), PlatformOperation.Acquire, null, item.ItemId, null, null, null), ct).ConfigureAwait(false);
         if (response is null)
         {
-            // A silent agent is reported as an unavailable provider so the caller sees a failure,
+            // A silent agent is reported as a transport failure so the caller sees a failure,
             // not a success.
-            return AcquireResult.Fail(AcquireFailureReason.SyncProviderUnavailable, "agent unavailable");
+            return AcquireResult.Fail(AcquireFailureReason.TransportOrUnknown, "agent unavailable");
         }
         if (response.Succeeded && response.Identity is not null)
         {
             return AcquireResult.Ok(response.Identity);
         }
         // A failure reason this build does not recognise, or none at all, becomes
-        // SyncProviderUnavailable.
+        // TransportOrUnknown.
         var reason = Enum.TryParse(response.FailureReason, out AcquireFailureReason parsed)
             ? parsed
-            : AcquireFailureReason.SyncProviderUnavailable;
+            : AcquireFailureReason.TransportOrUnknown;
         return AcquireResult.Fail(reason, response.Detail);
     }
 
     public async Task ReleaseAsync(RemoteItemIdentity item, ReleaseMode mode, string? comment, CancellationToken ct)
     {
-        // Every release mode other than FinalizePublish is sent as Abort.
-        var operation = mode == ReleaseMode.FinalizePublish ? PlatformOperation.Finalize : PlatformOperation.Abort;
+        // Every release mode other than CheckIn is sent as ReleaseDiscard.
+        var operation = mode == ReleaseMode.CheckIn ? PlatformOperation.ReleaseCheckIn : PlatformOperation.ReleaseDiscard;
         var response = await SendAsync(new PlatformRequest(_pipe.NextRequestId(), operation, null, item.ItemId, null, null, comment), ct).ConfigureAwait(false);
         if (response is null)
         {

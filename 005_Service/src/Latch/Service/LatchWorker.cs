@@ -92,7 +92,7 @@ public sealed class LatchWorker : BackgroundService
         _syncRoots = syncRoots;
         // Discovery runs only through the watcher, which decides when a refresh is due from
         // SyncRootRefreshInterval and holds the last accepted set.
-        _rootWatcher = new SyncRootWatcher(() => syncRoots.Discover(), refreshInterval: options.SyncRootRefreshInterval);
+        _rootWatcher = new SyncRootWatcher(() => syncRoots.Discover(), interval: options.SyncRootRefreshInterval);
         _sessions = sessions;
         _pipe = pipe;
         _agents = agents;
@@ -176,7 +176,7 @@ public sealed class LatchWorker : BackgroundService
             await foreach (FileEvent evt in _capture.ReadAsync(ct).ConfigureAwait(false))
             {
                 DetectionOutcome outcome = rules.Classify(evt);
-                if (outcome.Kind == DetectionOutcomeKind.Ignored)
+                if (outcome.Kind == DetectionOutcomeKind.Ignore)
                 {
                     LogInterestingIgnore(evt, outcome);
                 }
@@ -234,7 +234,7 @@ public sealed class LatchWorker : BackgroundService
 
         try
         {
-            _policy.Refresh(force: false);
+            _policy.Refresh(initial: false);
         }
         catch (Exception ex)
         {
@@ -267,7 +267,7 @@ public sealed class LatchWorker : BackgroundService
             return;
         }
 
-        // Failed, KeptPrevious, Unchanged and Unconfirmed all leave the watched set as it was, so
+        // Failed, DiscoveredNothing, Unchanged and NotDue all leave the watched set as it was, so
         // they return before publishing; only a real change reaches the publish below.
         switch (result.Outcome)
         {
@@ -277,7 +277,7 @@ public sealed class LatchWorker : BackgroundService
                     _rootWatcher.DiscoveryFailures);
                 return;
 
-            case SyncRootRefreshOutcome.KeptPrevious:
+            case SyncRootRefreshOutcome.DiscoveredNothing:
                 _log.LogWarning(
                     "Sync-root discovery returned nothing while {Held} root(s) are watched, so it was discarded " +
                     "({Count} time(s) so far). A run of these alongside no locks means the registry is repeatedly " +
@@ -287,7 +287,7 @@ public sealed class LatchWorker : BackgroundService
                 return;
 
             case SyncRootRefreshOutcome.Unchanged:
-            case SyncRootRefreshOutcome.Unconfirmed:
+            case SyncRootRefreshOutcome.NotDue:
                 foreach (var root in result.AwaitingConfirmation)
                 {
                     _log.LogDebug(
@@ -651,7 +651,7 @@ public sealed class LatchWorker : BackgroundService
             Files: _sessions.SessionsFor(userSid).Select(s =>
                     new TrackedFile(s.DocumentPath, s.State, s.Origin, s.HasWrites, s.StartedAt, s.ProcessName, s.FailureDetail))
                 .ToList(),
-            WatchedRoots: _rootWatcher.Current.Paths.ToList(),
+            SyncRoots: _rootWatcher.Current.Paths.ToList(),
             Protection: _history.SummaryFor(userSid));
 
     public async Task HandleCommandAsync(string userSid, TrayCommand command, CancellationToken ct)

@@ -24,11 +24,11 @@ public sealed class PipeNotifier : ILatchNotifier
             ct);
 
     /// <summary>
-    /// Lock offers are always sent with Modal set to true, while plain notifications carry no modal
+    /// Lock offers are always sent with Retroactive set to true, while plain notifications carry no such
     /// flag; AllowRemember is passed through from the offer unchanged.
     /// </summary>
     public Task OfferLockAsync(LockOffer offer, CancellationToken ct)
         => _pipe.SendToUserAsync(offer.OwnerSid,
-            new OfferPrompt(offer.DocumentPath, offer.ProcessName, offer.AllowRemember, Modal: true),
+            new OfferPrompt(offer.DocumentPath, offer.ProcessName, offer.AllowRemember, Retroactive: true),
             ct);
 }
