@@ -83,7 +83,7 @@ public sealed class PlatformAgent
                 _log.LogWarning("Abandoned {Operation} after {Deadline}: the service stops waiting " +
                                 "soon after, and acting on it later would take a lock nobody tracks",
                     request.Operation, AgentRequestBound.AgentDeadline);
-                return new PlatformResponse(request.RequestId, false, false, null, nameof(PlatformFailureKind.TransportOrUnknown),
+                return new PlatformResponse(request.RequestId, false, false, null, nameof(AcquireFailureReason.TransportOrUnknown),
                     $"the platform did not answer within {AgentRequestBound.AgentDeadline.TotalSeconds:0} s");
             },
             AgentRequestBound.AgentDeadline, ct);
@@ -95,7 +95,7 @@ public sealed class PlatformAgent
         var platform = _platform;
         if (platform is null)
         {
-            return new PlatformResponse(request.RequestId, false, false, null, nameof(PlatformFailureKind.NotPermitted), "not signed in");
+            return new PlatformResponse(request.RequestId, false, false, null, nameof(AcquireFailureReason.NotPermitted), "not signed in");
         }
         try
         {
@@ -104,8 +104,8 @@ public sealed class PlatformAgent
                 PlatformOperation.Resolve => Identity(request, await platform.ResolveAsync(request.DocumentPath, ct).ConfigureAwait(false)),
                 PlatformOperation.GetIdentity => Identity(request, await platform.GetIdentityAsync(new RemoteItemIdentity(request.ItemId), ct).ConfigureAwait(false)),
                 PlatformOperation.Acquire => Acquired(request, await platform.AcquireAsync(new RemoteItemIdentity(request.ItemId, request.CTag, request.Size), ct).ConfigureAwait(false)),
-                PlatformOperation.Release => await ReleaseAsync(platform, request, ReleaseMode.KeepLocalUntilUploadCompletes, ct).ConfigureAwait(false),
-                PlatformOperation.ReleaseDiscardingChanges => await ReleaseAsync(platform, request, ReleaseMode.DiscardLocal, ct).ConfigureAwait(false),
+                PlatformOperation.ReleaseCheckIn => await ReleaseAsync(platform, request, ReleaseMode.CheckIn, ct).ConfigureAwait(false),
+                PlatformOperation.ReleaseDiscard => await ReleaseAsync(platform, request, ReleaseMode.Discard, ct).ConfigureAwait(false),
                 _ => new PlatformResponse(request.RequestId, false, false, null, null, "unknown operation"),
             };
             // Only success resets the count; a response reporting a refusal neither resets nor
@@ -126,7 +126,7 @@ public sealed class PlatformAgent
         {
             _log.LogError(ex, "Platform operation {Operation} failed", request.Operation);
             NoteFailure(ct);
-            return new PlatformResponse(request.RequestId, false, false, null, nameof(PlatformFailureKind.TransportOrUnknown), ex.Message);
+            return new PlatformResponse(request.RequestId, false, false, null, nameof(AcquireFailureReason.TransportOrUnknown), ex.Message);
         }
     }
 

@@ -58,7 +58,10 @@ internal static class Program
         // needs its recovery.
         agent.SetRecovery(signIn.RecoverAsync);
 
-        Application.Run(new TrayApplication(agent, signIn, loggerFactory));
+        // Disposed once the loop ends, before the process exits: left to the finalizers, the
+        // tray icon is torn down after the message loop that owns it is gone.
+        using var tray = new TrayApplication(agent, signIn, loggerFactory);
+        Application.Run(tray);
     }
 
     /// <summary>

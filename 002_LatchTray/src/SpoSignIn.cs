@@ -105,7 +105,7 @@ public sealed class SpoSignIn
             }
 
             var bindings = new LibraryBindingSource(
-                new OneDriveSettings(logger: _loggers.CreateLogger<OneDriveSettings>()).DiscoverLibraries);
+                new OneDriveSettings(log: _loggers.CreateLogger<OneDriveSettings>()).DiscoverLibraries);
             // An empty set of libraries is only a warning; the platform is still attached, so
             // sign-in counts as successful with nothing to lock.
             if (bindings.Bindings.Count == 0)

@@ -70,7 +70,7 @@ public sealed class TrayApplication : ApplicationContext
                 _loggers.CreateLogger<HttpLicenceService>()),
             store,
             log: _loggers.CreateLogger<LicenceManager>(),
-            policyLicenceKey: _signIn.Options.LicenceKey ?? AgentOptions.PolicyLicenceKey);
+            policyKey: _signIn.Options.LicenceKey ?? AgentOptions.PolicyLicenceKey);
 
         // The agent asks the licence manager, each time, whether Latch may act for the people signed in here.
         _agent.SetLicence(() => _licence.Current);
@@ -269,8 +269,8 @@ public sealed class TrayApplication : ApplicationContext
     {
         // The four states taken here are the same ones that get "Check in now" in the menu. With
         // no snapshot yet, the list is empty and nothing is sent.
-        var open = _status?.Files.Where(f => f.State is SessionState.Locked or SessionState.Dirty
-            or SessionState.WaitingForDrain or SessionState.WaitingForUpload).ToList() ?? [];
+        var open = _status?.Files.Where(f => f.State is SessionState.Held or SessionState.HeldDirty
+            or SessionState.AwaitingUpload or SessionState.AwaitingUploadStalled).ToList() ?? [];
 
         foreach (var file in open)
         {
@@ -364,12 +364,12 @@ public sealed class TrayApplication : ApplicationContext
     {
         _log.LogInformation("Notify {Severity}: {Title}", notification.Severity, notification.Title);
         _icon.ShowBalloonTip(
-            notification.Severity == NotificationSeverity.Error ? 60_000 : 10_000,
+            notification.Severity == NotificationSeverity.Action ? 60_000 : 10_000,
             notification.Title,
             notification.Message,
             notification.Severity switch
             {
-                NotificationSeverity.Error => ToolTipIcon.Error,
+                NotificationSeverity.Action => ToolTipIcon.Error,
                 NotificationSeverity.Warning => ToolTipIcon.Warning,
                 _ => ToolTipIcon.Info,
             });
@@ -379,7 +379,7 @@ public sealed class TrayApplication : ApplicationContext
     {
         if (_pendingOffer is { } offer)
         {
-            Respond(offer, OfferResponse.AcceptOnce);
+            Respond(offer, OfferResponse.Accepted);
         }
     }
 
@@ -418,19 +418,19 @@ public sealed class TrayApplication : ApplicationContext
 
             // The lambdas capture this offer, not _pendingOffer, so an item from a menu that is
             // still open answers the offer it was built for.
-            menu.Items.Add($"Lock {name} for this session", null, (_, _) => Respond(offer, OfferResponse.AcceptOnce));
+            menu.Items.Add($"Lock {name} for this session", null, (_, _) => Respond(offer, OfferResponse.Accepted));
 
             if (offer.AllowRemember)
             {
                 menu.Items.Add($"Always lock files edited with {offer.ProcessName}", null,
-                    (_, _) => Respond(offer, OfferResponse.AcceptAlways));
+                    (_, _) => Respond(offer, OfferResponse.AcceptedAndRemember));
             }
 
-            menu.Items.Add("Don't lock", null, (_, _) => Respond(offer, OfferResponse.Decline));
+            menu.Items.Add("Don't lock", null, (_, _) => Respond(offer, OfferResponse.Declined));
             menu.Items.Add(new ToolStripSeparator());
         }
 
-        var files = _status?.Files ?? [];
+        var files = _status?.Files ?? Array.Empty<TrackedFile>();
         if (files.Count == 0)
         {
             menu.Items.Add(new ToolStripMenuItem("No files locked right now") { Enabled = false });
@@ -441,8 +441,8 @@ public sealed class TrayApplication : ApplicationContext
             {
                 var item = new ToolStripMenuItem($"{Path.GetFileName(file.DocumentPath)}: {Describe(file.State)}");
 
-                if (file.State is SessionState.Locked or SessionState.Dirty
-                    or SessionState.WaitingForDrain or SessionState.WaitingForUpload)
+                if (file.State is SessionState.Held or SessionState.HeldDirty
+                    or SessionState.AwaitingUpload or SessionState.AwaitingUploadStalled)
                 {
                     // The path is copied into a local so that each item's handler sends its own
                     // file's path.
@@ -633,8 +633,8 @@ public sealed class TrayApplication : ApplicationContext
     private static string Describe(ProtectionOutcome outcome) => outcome switch
     {
         ProtectionOutcome.CheckedIn => "checked in",
-        ProtectionOutcome.NoChange => "no changes",
-        ProtectionOutcome.Lost => "check-out lost",
+        ProtectionOutcome.Discarded => "no changes",
+        ProtectionOutcome.CheckOutLost => "check-out lost",
         _ => outcome.ToString(),
     };
 
@@ -654,19 +654,19 @@ public sealed class TrayApplication : ApplicationContext
 
     private static string Describe(SessionState state) => state switch
     {
-        SessionState.Watching => "watching",
-        SessionState.Offered => "lock offered",
-        SessionState.Locking => "locking…",
-        SessionState.Locked => "locked",
-        SessionState.Dirty => "locked, edited",
-        SessionState.WaitingForDrain => "waiting for upload",
-        SessionState.WaitingForUpload => "upload stalled, needs attention",
-        SessionState.CheckingIn => "checking in…",
-        SessionState.Released => "checked in",
-        SessionState.Ignored => "not locked",
-        SessionState.Orphaned => "check-out lost",
-        SessionState.BlockedPendingReauth => "still locked: sign in to release",
-        SessionState.DeclinedByUser => "not locked: you said no",
+        SessionState.Observed => "watching",
+        SessionState.OfferPending => "lock offered",
+        SessionState.Acquiring => "locking…",
+        SessionState.Held => "locked",
+        SessionState.HeldDirty => "locked, edited",
+        SessionState.AwaitingUpload => "waiting for upload",
+        SessionState.AwaitingUploadStalled => "upload stalled, needs attention",
+        SessionState.Releasing => "checking in…",
+        SessionState.Completed => "checked in",
+        SessionState.Failed => "not locked",
+        SessionState.IdentityLost => "check-out lost",
+        SessionState.AgentLost => "still locked: sign in to release",
+        SessionState.Declined => "not locked: you said no",
         _ => state.ToString(),
     };
 
@@ -674,7 +674,7 @@ public sealed class TrayApplication : ApplicationContext
     {
         // Only Locked and Dirty count toward the tooltip's "locked" figure; files waiting for
         // drain or upload still appear in the menu but not in this number.
-        var locked = _status?.Files.Count(f => f.State is SessionState.Locked or SessionState.Dirty) ?? 0;
+        var locked = _status?.Files.Count(f => f.State is SessionState.Held or SessionState.HeldDirty) ?? 0;
         var protectedWeek = _status?.Protection.ProtectedLast7Days ?? 0;
 
         // The icon is the one thing about Latch that is always in view, so it carries something worth

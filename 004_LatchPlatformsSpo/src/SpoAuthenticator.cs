@@ -41,6 +41,29 @@ public sealed class SpoAuthenticator
     /// <summary>The account the current session signed in with, once one exists.</summary>
     public IAccount? Account { get; private set; }
 
+    /// <summary>
+    /// A token for the configured scopes: silently first, for the account this session already
+    /// used, else the one the broker knows, else the account signed in to Windows; then, only when
+    /// <paramref name="interactive"/> is set, by prompting. Null when there is no token without a
+    /// prompt.
+    /// </summary>
+    public async Task<string?> GetTokenAsync(bool interactive, CancellationToken ct)
+    {
+        var account = Account
+                      ?? (await _app.GetAccountsAsync().ConfigureAwait(false)).FirstOrDefault()
+                      ?? PublicClientApplication.OperatingSystemAccount;
+        try
+        {
+            var result = await _app.AcquireTokenSilent(_options.Scopes, account).ExecuteAsync(ct).ConfigureAwait(false);
+            Account = result.Account;
+            return result.AccessToken;
+        }
+        catch (MsalUiRequiredException)
+        {
+            return await InteractiveOrNullAsync(interactive, ct).ConfigureAwait(false);
+        }
+    }
+
     private async Task<string?> InteractiveOrNullAsync(bool allowInteractive, CancellationToken ct)
     {
         // Without an explicit opt-in this returns null rather than prompting, so unattended runs
