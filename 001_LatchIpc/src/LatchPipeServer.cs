@@ -186,8 +186,14 @@ public sealed class LatchPipeServer : IAsyncDisposable
         // Off Windows the pipe is a Unix socket with no ACL to set; the peer's account is still
         // established by the kernel.
         if (!OperatingSystem.IsWindows())
-            return new NamedPipeServerStream(LatchPipe.PipeName, PipeDirection.InOut, MaxInstances,
+        {
+            var socket = new NamedPipeServerStream(LatchPipe.PipeName, PipeDirection.InOut, MaxInstances,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 64 * 1024, 64 * 1024);
+            // What the pipe's ACL grants interactive callers, the socket's mode grants every account.
+            File.SetUnixFileMode(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + LatchPipe.PipeName),
+                (UnixFileMode)0x1FF);
+            return socket;
+        }
         return NamedPipeServerStreamAcl.Create(
                     "latch.service",
                     PipeDirection.InOut,

@@ -3,6 +3,7 @@ using Latch.Core.Configuration;
 using Latch.Core.Diagnostics;
 using Latch.Core.Discovery;
 using Latch.Service;
+using Latch.Service.StandIns;
 using Latch.Core.Persistence;
 using Latch.Core.Platforms;
 using Latch.Core.Sessions;
@@ -107,6 +108,20 @@ internal class Program
             7856ul,
             sp.GetRequiredService<ILogger<EtwFileEventSource>>(),
             sp.GetRequiredService<WatchedRootSnapshot>()));
+
+        // Off Windows there is no ETW, WTS or agent session to start one in: the stand-ins in stubs/
+        // take their place, fed from files a person writes.
+        if (!OperatingSystem.IsWindows())
+        {
+            string dataDirectory = Path.GetDirectoryName(ConfigurationStore.DefaultPath)!;
+            builder.Services.AddSingleton<IFileEventSource>(sp => new FileEventFeed(
+                Environment.GetEnvironmentVariable("LATCH_EVENT_FEED") ?? Path.Combine(dataDirectory, "events.jsonl"),
+                sp.GetRequiredService<ILogger<FileEventFeed>>()));
+            builder.Services.AddSingleton<IInteractiveSessionProvider>(new SignedInUsersFile(
+                Environment.GetEnvironmentVariable("LATCH_SESSIONS") ?? Path.Combine(dataDirectory, "sessions.txt")));
+            builder.Services.AddSingleton<IAgentLauncher>(sp => new CommandAgentLauncher(
+                Environment.GetEnvironmentVariable("LATCH_AGENT_COMMAND"), sp.GetRequiredService<ILogger<CommandAgentLauncher>>()));
+        }
 
         // The handler resolves LatchWorker on each command rather than at construction, which lets
         // the pipe server and the worker depend on each other through the container.
