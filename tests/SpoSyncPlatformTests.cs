@@ -99,3 +99,15 @@ public class SpoSyncPlatformTests
         Assert.StartsWith(ItemId + "?$select=", http.Requests[0].Request.RequestUri!.OriginalString);
     }
 }
+
+public class SpoAuthenticatorTests
+{
+    [Fact]
+    public async Task Silent_sign_in_with_no_account_gives_no_token_and_never_prompts()
+    {
+        var auth = new SpoAuthenticator(new SpoAuthOptions("organizations", Guid.NewGuid().ToString(), SpoAuthOptions.DefaultScopes));
+
+        Assert.Null(await auth.GetTokenAsync(interactive: false, CancellationToken.None));
+        Assert.Null(auth.Account);
+    }
+}

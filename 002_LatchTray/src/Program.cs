@@ -2,6 +2,7 @@ using Latch.Core.Diagnostics;
 using Latch.Core.Licensing;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Security.Principal;
 
 namespace Latch.Tray;
@@ -18,7 +19,7 @@ internal static class Program
         // Local\ scopes the mutex to the session, so other users' sessions each run their own
         // tray.
         using var guard = new Mutex(initiallyOwned: true, SingleInstanceMutex, out var created);
-        if (!created)
+        if (!created || !ClaimedOffWindows())
         {
             return;
         }
@@ -62,6 +63,28 @@ internal static class Program
         // tray icon is torn down after the message loop that owns it is gone.
         using var tray = new TrayApplication(agent, signIn, loggerFactory);
         Application.Run(tray);
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int open(string path, int flags, int mode);
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int flock(int fd, int operation);
+
+    /// <summary>
+    /// Under Mono off Windows a named mutex is private to its process, so the same claim is made
+    /// with an exclusive lock on a per-user file, which the kernel holds until this process ends.
+    /// </summary>
+    private static bool ClaimedOffWindows()
+    {
+        if (Environment.OSVersion.Platform != PlatformID.Unix)
+        {
+            return true;
+        }
+
+        // O_RDWR | O_CREAT, mode 0600; LOCK_EX | LOCK_NB. The descriptor is left open on purpose.
+        var fd = open(Path.Combine(Path.GetTempPath(), $"Latch.Tray-{Environment.UserName}.lock"), 0x42, 0x180);
+        return fd >= 0 && flock(fd, 6) == 0;
     }
 
     /// <summary>
