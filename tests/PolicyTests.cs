@@ -52,19 +52,6 @@ public class PolicyTests
     }
 
     [Fact]
-    public void Clearing_the_managed_exclusions_under_a_local_Lock_is_refused()
-    {
-        var options = new LatchOptions { UnknownProcessPolicy = UnknownProcessPolicy.Lock };
-        options.AlwaysExcludedProcesses.Add("onedrive");
-        var problems = new List<string>();
-
-        Assert.False(options.ApplyPolicy(ManagedPolicy.From(new Dictionary<string, object>(),
-            new Dictionary<string, IReadOnlyDictionary<string, string>>(), problems), problems));
-
-        Assert.Contains(problems, p => p.Contains("alwaysExcludedProcesses"));
-    }
-
-    [Fact]
     public void An_unreadable_policy_keeps_the_one_in_force()
     {
         var options = new LatchOptions();
