@@ -27,15 +27,13 @@ public sealed class FileEventFeed(string path, ILogger<FileEventFeed>? log = nul
 
     private long _seen, _emitted, _unresolved, _lost;
 
-    public string Path => path;
-
     public CaptureStatistics Statistics => new(
         Interlocked.Read(ref _seen), Interlocked.Read(ref _emitted), Interlocked.Read(ref _unresolved),
         Interlocked.Read(ref _lost), 0);
 
     public async IAsyncEnumerable<FileEvent> ReadAsync([System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path))!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         using var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         // Tailed: only what is appended from now on, as the kernel reports only what happens now.
         stream.Seek(0, SeekOrigin.End);

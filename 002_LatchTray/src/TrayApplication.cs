@@ -430,7 +430,7 @@ public sealed class TrayApplication : ApplicationContext
             menu.Items.Add(new ToolStripSeparator());
         }
 
-        var files = _status?.Files ?? Array.Empty<TrackedFile>();
+        var files = _status?.Files ?? [];
         if (files.Count == 0)
         {
             menu.Items.Add(new ToolStripMenuItem("No files locked right now") { Enabled = false });
@@ -672,7 +672,7 @@ public sealed class TrayApplication : ApplicationContext
 
     private void UpdateIcon(bool connected)
     {
-        // Only Locked and Dirty count toward the tooltip's "locked" figure; files waiting for
+        // Only Held and HeldDirty count toward the tooltip's "locked" figure; files waiting for
         // drain or upload still appear in the menu but not in this number.
         var locked = _status?.Files.Count(f => f.State is SessionState.Held or SessionState.HeldDirty) ?? 0;
         var protectedWeek = _status?.Protection.ProtectedLast7Days ?? 0;

@@ -44,8 +44,7 @@ public sealed class DetectionRules
         _sidecars = sidecars;
         _syncRoots = syncRoots;
         _rootOwnerOf = rootOwnerOf;
-        // Patterns are compiled once here, so an invalid pattern in the options throws at
-        // construction and not per event. They are file-name globs: '*' is any run, '?' one character.
+        // Patterns are compiled once here, not per event. They are file-name globs: '*' is any run, '?' one character.
         _excludedNamePatterns = options.ExcludedNamePatterns
             .Select(p => new Regex("^" + Regex.Escape(p).Replace(@"\*", ".*").Replace(@"\?", ".") + "$",
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))

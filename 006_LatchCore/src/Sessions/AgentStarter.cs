@@ -93,7 +93,7 @@ public sealed class AgentStarter
     /// </remarks>
     public int Consider(IEnumerable<string> unprotectedSids)
     {
-        // Off returns before any state is read or written, so attempts and notes stay as they
+        // Never returns before any state is read or written, so attempts and notes stay as they
         // were.
         if (_options.EffectiveAgentAutoStart is AgentAutoStart.Never)
         {
