@@ -35,6 +35,14 @@ public class DetectionTests
     }
 
     [Fact]
+    public void A_path_written_with_forward_slashes_is_still_inside_its_root()
+    {
+        var outcome = Rules().Classify(Write(Root.Replace('\\', '/') + "/plan.txt"));
+
+        Assert.Equal(DetectionOutcomeKind.DocumentSave, outcome.Kind);
+    }
+
+    [Fact]
     public void Ignored_events_name_the_first_rule_that_failed()
     {
         var rules = Rules();

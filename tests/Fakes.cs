@@ -41,9 +41,16 @@ internal sealed class FakePlatform : ISyncPlatform
 
     public bool IsManagedPath(string localPath) => true;
     public Task<RemoteItemIdentity> ResolveAsync(string localPath, CancellationToken ct) => Task.FromResult(Item!);
-    public Task<RemoteItemIdentity> GetIdentityAsync(RemoteItemIdentity known, CancellationToken ct) => Task.FromResult(Item!);
-    public Task<AcquireResult> AcquireAsync(RemoteItemIdentity item, CancellationToken ct) =>
-        Task.FromResult(Refusal ?? AcquireResult.Ok(item));
+    public Exception? IdentityFailure { get; set; }
+    public Task<RemoteItemIdentity> GetIdentityAsync(RemoteItemIdentity known, CancellationToken ct) =>
+        IdentityFailure is null ? Task.FromResult(Item!) : Task.FromException<RemoteItemIdentity>(IdentityFailure);
+    public TaskCompletionSource? AcquireGate { get; set; }
+    public async Task<AcquireResult> AcquireAsync(RemoteItemIdentity item, CancellationToken ct)
+    {
+        if (AcquireGate is not null)
+            await AcquireGate.Task;
+        return Refusal ?? AcquireResult.Ok(item);
+    }
     public Task ReleaseAsync(RemoteItemIdentity item, ReleaseMode mode, string comment, CancellationToken ct)
     {
         Releases.Add((item.ItemId, mode));

@@ -77,6 +77,40 @@ public class HostTests : IDisposable
     }
 
     [Fact]
+    public void Two_providers_at_one_path_keep_their_own_roots_across_refreshes()
+    {
+        var oneDrive = new SyncRoot(@"C:\Sync", "OneDrive", SyncProviderKind.CloudFilesApi);
+        var manual = new SyncRoot(@"C:\Sync", "Manual", SyncProviderKind.Manual);
+        var later = new SyncRoot(@"D:\Later", "Manual", SyncProviderKind.Manual);
+        IReadOnlyCollection<SyncRoot> found = [oneDrive, manual];
+        var watcher = new SyncRootWatcher(() => found);
+        watcher.Refresh(force: true);
+
+        found = [oneDrive, manual, later];
+        watcher.Refresh(force: true);
+
+        Assert.Equal([oneDrive, manual, later], watcher.Current.Roots);
+    }
+
+    [Fact]
+    public async Task A_command_that_throws_its_own_cancellation_does_not_stop_the_queue()
+    {
+        var handled = new TaskCompletionSource<string>();
+        await using var queue = new Latch.Core.Ipc.SerialCommandQueue<string>((item, _) =>
+        {
+            if (item == "first")
+                throw new OperationCanceledException("an inner timeout");
+            handled.TrySetResult(item);
+            return Task.CompletedTask;
+        }, NullLogger.Instance);
+
+        queue.Enqueue("first");
+        queue.Enqueue("second");
+
+        Assert.Equal("second", await handled.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
     public void The_log_file_rolls_at_its_limit_and_keeps_three_generations()
     {
         var path = Path.Combine(_dir, "logs", "service.log");

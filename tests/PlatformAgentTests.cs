@@ -83,4 +83,33 @@ public class PlatformAgentTests
         Assert.Equal(1, recoveries);
         Assert.Equal("not signed in", (await agent.ExecuteAsync(Request(PlatformOperation.Resolve), CancellationToken.None)).Detail);
     }
+
+    [Fact]
+    public async Task Recovery_still_runs_when_the_failing_request_was_already_cancelled()
+    {
+        var agent = new PlatformAgent();
+        var recovered = new TaskCompletionSource<bool>();
+        agent.SetRecovery(ct => { recovered.TrySetResult(ct.IsCancellationRequested); return Task.FromResult(true); });
+        agent.Attach(new ThrowingPlatform(), "ann");
+
+        for (var i = 0; i < 5; i++)
+        {
+            // The caller that cancelled may stop waiting, but the request still runs and fails.
+            try { await agent.ExecuteAsync(Request(PlatformOperation.Resolve), new CancellationToken(canceled: true)); }
+            catch (OperationCanceledException) { }
+        }
+
+        Assert.False(await recovered.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
+    public async Task An_operation_that_ignores_its_token_is_abandoned_at_the_deadline()
+    {
+        var never = new TaskCompletionSource<string>();
+
+        var answer = await AgentRequestBound.RunAsync(_ => never.Task, () => "abandoned", TimeSpan.FromMilliseconds(100), CancellationToken.None)
+            .WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.Equal("abandoned", answer);
+    }
 }

@@ -52,6 +52,24 @@ public class PolicyTests
     }
 
     [Fact]
+    public void Clearing_the_managed_exclusions_under_Lock_keeps_them()
+    {
+        var options = new LatchOptions { UnknownProcessPolicy = UnknownProcessPolicy.Lock };
+        var source = new Source
+        {
+            Next = () => Snapshot(new() { ["Enabled"] = 1 },
+                new() { ["AdditionalExcludedProcesses"] = new Dictionary<string, string> { ["1"] = "backup.exe" } }),
+        };
+        var watcher = new PolicyWatcher(options, source);
+        watcher.Refresh(initial: true);
+
+        source.Next = () => Snapshot(new() { ["Enabled"] = 1 });
+        watcher.Refresh();
+
+        Assert.True(options.IsExcludedProcess("backup"));
+    }
+
+    [Fact]
     public void An_unreadable_policy_keeps_the_one_in_force()
     {
         var options = new LatchOptions();

@@ -43,6 +43,24 @@ public class ServiceTests
     }
 
     [Fact]
+    public async Task A_lookup_that_failed_at_the_agent_keeps_the_lock_rather_than_forgetting_it()
+    {
+        await using var service = new ServiceHarness();
+        await service.StartAsync();
+        await service.ConnectTrayAsync();
+        var doc = Path.Combine(service.Root, "plan.txt");
+        service.Feed("Write", doc);
+        await service.Until(() => service.Latest?.Files.Any(f => f.State == SessionState.HeldDirty));
+
+        service.Platform.IdentityFailure = new HttpRequestException("SharePoint is down");
+        await service.SendAsync(new CheckInNow(doc));
+
+        await service.Until(() => service.Log.Any(l => l.Contains($"Could not re-verify {doc} before release")));
+        Assert.Empty(service.Platform.Releases);
+        Assert.Single(await service.Locks.GetOutstandingAsync());
+    }
+
+    [Fact]
     public async Task An_unknown_editor_is_offered_a_pause_is_kept_and_a_discard_goes_out_as_a_discard()
     {
         await using var service = new ServiceHarness();

@@ -136,6 +136,33 @@ public class SessionTests : IDisposable
     }
 
     [Fact]
+    public async Task A_pause_during_an_acquire_ends_the_session_once_the_lock_is_taken()
+    {
+        var sessions = Manager();
+        _platform.AcquireGate = new TaskCompletionSource();
+        var handling = sessions.HandleAsync(Save("notepad.exe", known: true));
+
+        await sessions.SetPausedAsync(Ann, true);
+        _platform.AcquireGate.SetResult();
+        await handling;
+
+        Assert.Equal(SessionState.AwaitingUpload, sessions.Find(Ann, Doc)!.State);
+    }
+
+    [Fact]
+    public void A_new_lock_counts_writes_and_failures_afresh_and_a_bare_identity_is_no_baseline()
+    {
+        var session = new EditSession(new SessionKey(Ann, Doc), _clock.GetUtcNow());
+        session.AcquireFailedTransiently(_clock.GetUtcNow());
+        session.Acquired(_platform.Item!, _clock.GetUtcNow());
+        session.RecordWrite(_clock.GetUtcNow(), TriggerSource.Write);
+        session.Acquired(_platform.Item!, _clock.GetUtcNow());
+
+        Assert.Equal((false, 0), (session.HasWritesSinceAcquire, session.TransientAcquireFailures));
+        Assert.False(_platform.Item!.ContentDiffersFrom(new RemoteItemIdentity("item-1")));
+    }
+
+    [Fact]
     public async Task The_user_can_check_in_or_discard_from_the_tray()
     {
         var sessions = Manager();

@@ -164,15 +164,15 @@ public sealed class LatchPipeServer : IAsyncDisposable
         {
             if (connection is not null)
             {
-                // After Drop has already removed this connection, the removal here fails but the
-                // other-connection check still runs and may raise UserDisconnected again.
-                _connections.TryRemove(connection, out _);
+                // After Drop has already removed this connection, the removal here fails and the
+                // disconnect was Drop's to report.
+                var removed = _connections.TryRemove(connection, out _);
                 // Disposing the lock here can race a SendAsync that already picked this
                 // connection; that send then fails with ObjectDisposedException, which it
                 // swallows.
                 connection.WriteLock.Dispose();
                 // Only the user's last connection ending is a session end.
-                if (!_connections.Keys.Any(c =>
+                if (removed && !_connections.Keys.Any(c =>
                     string.Equals(c.UserSid, connection.UserSid, StringComparison.OrdinalIgnoreCase)))
                     UserDisconnected?.Invoke(connection.UserSid);
             }
@@ -329,7 +329,10 @@ public sealed class LatchPipeServer : IAsyncDisposable
         {
             // Release only after a successful acquire; releasing a lock never taken would let two
             // writers interleave frames.
-            if (acquired) connection.WriteLock.Release();
+            // The read loop may have disposed the lock meanwhile; the send is over either way.
+            if (acquired)
+                try { connection.WriteLock.Release(); }
+                catch (ObjectDisposedException) { }
         }
     }
     // Surfaces as a disconnect even when the read loop is wedged and never
@@ -342,9 +345,10 @@ public sealed class LatchPipeServer : IAsyncDisposable
         if (!_connections.TryRemove(connection, out _)) return;
         try { connection.Stream.Dispose(); }
         catch (Exception) { }
-        // Raised without checking for other connections of the same user, unlike the read loop's
-        // cleanup.
-        UserDisconnected?.Invoke(connection.UserSid);
+        // Only the user's last connection ending is a session end, as in the read loop's cleanup.
+        if (!_connections.Keys.Any(c =>
+                string.Equals(c.UserSid, connection.UserSid, StringComparison.OrdinalIgnoreCase)))
+            UserDisconnected?.Invoke(connection.UserSid);
     }
     private static PipeSecurity CreateSecurity()
     {

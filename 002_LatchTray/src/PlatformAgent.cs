@@ -125,14 +125,14 @@ public sealed class PlatformAgent
         catch (Exception ex)
         {
             _log.LogError(ex, "Platform operation {Operation} failed", request.Operation);
-            NoteFailure(ct);
+            NoteFailure();
             return new PlatformResponse(request.RequestId, false, false, null, nameof(AcquireFailureReason.TransportOrUnknown), ex.Message);
         }
     }
 
     private void NoteSuccess() => _failures.RecordSuccess();
 
-    private void NoteFailure(CancellationToken ct)
+    private void NoteFailure()
     {
         if (!_failures.RecordFailure())
         {
@@ -160,9 +160,9 @@ public sealed class PlatformAgent
             try
             {
                 _log.LogWarning("Attempting to re-establish the platform after repeated failures");
-                // The request's token is passed, so cancelling that request can also cancel the
-                // recovery.
-                if (await _recover(ct).ConfigureAwait(false))
+                // Not the failing request's token: that request may already be cancelled, and
+                // recovery must still run.
+                if (await _recover(CancellationToken.None).ConfigureAwait(false))
                 {
                     _log.LogInformation("Platform re-established");
                 }
@@ -179,7 +179,7 @@ public sealed class PlatformAgent
             {
                 Interlocked.Exchange(ref _recovering, 0);
             }
-        }, ct);
+        });
     }
 
     private static async Task<PlatformResponse> ReleaseAsync(

@@ -41,6 +41,8 @@ public sealed class TrayApplication : ApplicationContext
     private readonly CancellationTokenSource _cts = new();
     private StatusSnapshot? _status;
     private OfferPrompt? _pendingOffer;
+    /// <summary>Whether the last balloon shown was the offer, so a click on any other answers nothing.</summary>
+    private bool _offerBalloonShown;
 
     /// <summary>
     /// The page the menu's "Buy a licence" items open.
@@ -246,7 +248,7 @@ public sealed class TrayApplication : ApplicationContext
                 // it twice.
                 FirstRunNotice.MarkShown();
                 _log.LogInformation("Showing the first-run notice about the tray icon");
-                Post(() => _icon.ShowBalloonTip(
+                Post(() => ShowBalloonTip(
                     20_000,
                     "Latch is running",
                     "Its icon may be hidden in the ▲ overflow area next to the clock. Drag it onto the" +
@@ -349,6 +351,7 @@ public sealed class TrayApplication : ApplicationContext
         _log.LogInformation(
             "Offering a lock on {File} saved by {Process}", Path.GetFileName(offer.DocumentPath), offer.ProcessName);
         RebuildMenu();
+        _offerBalloonShown = true;
         _icon.ShowBalloonTip(
             timeout: 30_000,
             tipTitle: "Lock this file?",
@@ -363,7 +366,7 @@ public sealed class TrayApplication : ApplicationContext
     private void ShowNotification(NotificationMessage notification)
     {
         _log.LogInformation("Notify {Severity}: {Title}", notification.Severity, notification.Title);
-        _icon.ShowBalloonTip(
+        ShowBalloonTip(
             notification.Severity == NotificationSeverity.Action ? 60_000 : 10_000,
             notification.Title,
             notification.Message,
@@ -375,9 +378,16 @@ public sealed class TrayApplication : ApplicationContext
             });
     }
 
+    /// <summary>Shows a balloon that is not the offer.</summary>
+    private void ShowBalloonTip(int timeout, string tipTitle, string tipText, ToolTipIcon tipIcon)
+    {
+        _offerBalloonShown = false;
+        _icon.ShowBalloonTip(timeout, tipTitle, tipText, tipIcon);
+    }
+
     private void OnBalloonClicked(object? sender, EventArgs e)
     {
-        if (_pendingOffer is { } offer)
+        if (_offerBalloonShown && _pendingOffer is { } offer)
         {
             Respond(offer, OfferResponse.Accepted);
         }
@@ -390,7 +400,7 @@ public sealed class TrayApplication : ApplicationContext
             return;
         }
 
-        Post(() => _icon.ShowBalloonTip(
+        Post(() => ShowBalloonTip(
             10_000,
             "Couldn't sign in",
             "Latch will keep watching, but files won't be locked until you sign in.",
@@ -555,7 +565,7 @@ public sealed class TrayApplication : ApplicationContext
                 Post(() =>
                 {
                     RebuildMenu();
-                    _icon.ShowBalloonTip(
+                    ShowBalloonTip(
                         timeout: 10_000,
                         tipTitle: decision.MayTakeNewLocks ? "Licence accepted" : "That licence didn't work",
                         tipText: decision.Reason,

@@ -186,6 +186,11 @@ public sealed class EtwFileEventSource(
                 _session = null;
                 // Brief pause so a crash loop cannot become a hot loop.
                 Thread.Sleep(TimeSpan.FromSeconds(2));
+                // Disposed during the pause: a session started now would never be stopped.
+                if (_disposed)
+                {
+                    break;
+                }
                 StartSession();
             }
             catch (Exception ex)

@@ -58,9 +58,10 @@ public static class WindowsPath
     /// </summary>
     public static bool IsWithin(string root, string path)
     {
-        string r = root.TrimEnd(Separators);
+        string r = root.TrimEnd(Separators).Replace('/', '\\');
         // A root that is empty or only separators matches nothing rather than every path.
         if (r.Length == 0) return false;
+        path = path.Replace('/', '\\');
         // The character after the prefix must be a separator, so "C:\dir" does not contain
         // "C:\dir2\a.xlsx".
         return path.StartsWith(r, StringComparison.OrdinalIgnoreCase)

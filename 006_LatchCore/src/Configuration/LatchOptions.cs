@@ -127,7 +127,7 @@ public sealed class LatchOptions
         }
         else if (next.UnknownProcessPolicy is null
             && next.AdditionalExcludedProcesses.Count == 0
-            && Policy.AdditionalExcludedProcesses.Count == 0
+            && Policy.AdditionalExcludedProcesses.Count > 0
             && (Policy.UnknownProcessPolicy ?? UnknownProcessPolicy)
                 is UnknownProcessPolicy.Lock)
         {
@@ -138,8 +138,8 @@ public sealed class LatchOptions
                 "list was ignored — set UnknownProcessPolicy explicitly in " +
                 "the managed policy, or leave alwaysExcludedProcesses " +
                 "empty");
-            // This resets the managed list to empty.
-            next = next with { AdditionalExcludedProcesses = new HashSet<string>(StringComparer.OrdinalIgnoreCase) };
+            // The managed list in force is kept.
+            next = next with { AdditionalExcludedProcesses = Policy.AdditionalExcludedProcesses };
         }
 
         // When nothing differs, Policy keeps its existing instance and the caller is told there is

@@ -28,13 +28,13 @@ public sealed class FileLoggerProvider : ILoggerProvider
 
     public FileLoggerProvider(string? path = null, long? maxBytes = null)
     {
-        // A bare file name makes GetDirectoryName return an empty string, and CreateDirectory then
-        // throws.
         _path = path ?? DefaultPath;
         _maxBytes = maxBytes ?? MaxBytes;
 
-        var directory = Path.GetDirectoryName(_path)!;
-        Directory.CreateDirectory(directory);
+        // A bare file name has no directory to create: it is written in the current one.
+        var directory = Path.GetDirectoryName(_path);
+        if (!string.IsNullOrEmpty(directory))
+            Directory.CreateDirectory(directory);
 
         RollIfOversize();
         // Seeded from the file on disk so the limit counts text written by earlier runs.

@@ -169,6 +169,10 @@ public sealed class SyncRootWatcher
         {
             if (byPath.TryGetValue(known.LocalPath, out var found))
             {
+                // Two providers may share a path; each known root keeps the record of its own
+                // provider where discovery still has one.
+                found = discovered.FirstOrDefault(r => string.Equals(r.LocalPath, known.LocalPath, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(r.ProviderId, known.ProviderId, StringComparison.Ordinal)) ?? found;
                 // Seeing a root again resets its miss count, so only consecutive misses lead to a
                 // drop.
                 _misses.Remove(known.LocalPath);

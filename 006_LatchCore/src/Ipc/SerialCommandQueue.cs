@@ -44,9 +44,9 @@ public sealed class SerialCommandQueue<T> : IAsyncDisposable
             await foreach (var item in _items.Reader.ReadAllAsync(_stopping.Token).ConfigureAwait(false))
             {
                 // A failure is logged and the loop goes on, so one bad command never stops the
-                // queue; cancellation still ends the pump.
+                // queue, even one that throws a cancellation of its own; only disposal ends the pump.
                 try { await _handle(item, _stopping.Token).ConfigureAwait(false); }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (ex is not OperationCanceledException || !_stopping.IsCancellationRequested)
                 { _log.LogError(ex, "Queued command {Command} failed", item?.GetType().Name ?? "<null>"); }
                 finally { Handled++; }
             }

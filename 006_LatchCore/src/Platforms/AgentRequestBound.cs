@@ -67,11 +67,15 @@ public static class AgentRequestBound
         // The timer runs on the linked source only, so the deadline firing never cancels the
         // caller's token and the filter below can tell the two apart.
         bounded.CancelAfter(deadline);
+        // The operation runs on a pool thread and sees the bounded token, so it may observe the
+        // deadline and throw; if it does not, the wait below still ends at the deadline and the
+        // work runs on detached, its fault observed.
+        CancellationToken token = bounded.Token;
+        Task<T> work = Task.Run(() => operation(token));
+        _ = work.ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
         try
         {
-            // The operation sees the bounded token, so it may observe the deadline and throw;
-            // whether it stops early depends on how it uses the token.
-            return await operation(bounded.Token).ConfigureAwait(false);
+            return await work.WaitAsync(bounded.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (bounded.IsCancellationRequested && !ct.IsCancellationRequested)
         {

@@ -43,9 +43,8 @@ public sealed record RemoteItemIdentity(
     /// </summary>
     public bool ContentDiffersFrom(RemoteItemIdentity? other)
     {
-        // Only this side's baseline is checked: if other has no CTag and no Size while this one
-        // does, the comparison below reports a difference.
-        if (other is null || !HasContentBaseline) return false;
+        // Both baselines are checked: an identity with no CTag and no Size compares nothing.
+        if (other is null || !HasContentBaseline || !other.HasContentBaseline) return false;
         // Ordinal comparison treats two null CTags as equal, so Size alone decides then; e.g.
         // sizes 100 and 120 with no CTags differ.
         return !string.Equals(CTag, other.CTag, StringComparison.Ordinal)

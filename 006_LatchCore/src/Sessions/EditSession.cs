@@ -196,11 +196,10 @@ public sealed class EditSession
     public void BeginAcquire(LockOrigin origin, DateTimeOffset now)
     {
         Origin = origin;
-        // Any earlier state is replaced; StateSince takes the LastActivityAt from before this
-        // call.
-        State = SessionState.Acquiring;
         LastAcquireAttemptAt = now;
         LastActivityAt = now;
+        // Any earlier state is replaced; StateSince takes this call's time.
+        State = SessionState.Acquiring;
     }
 
     /// <summary>
@@ -246,14 +245,14 @@ public sealed class EditSession
 
     public void OfferMade(DateTimeOffset now)
     {
-        State = SessionState.OfferPending;
         LastActivityAt = now;
+        State = SessionState.OfferPending;
     }
 
     public void OfferDeclined(DateTimeOffset now)
     {
-        State = SessionState.Declined;
         LastActivityAt = now;
+        State = SessionState.Declined;
     }
 
     /// <summary>
@@ -271,9 +270,13 @@ public sealed class EditSession
         AcquiredAt = now;
         AcquiredIdentity = identity;
         CurrentIdentity = identity;
+        // A new lock starts with no writes since it was taken and ends the run of transient
+        // failures.
+        HasWritesSinceAcquire = false;
+        TransientAcquireFailures = 0;
+        LastActivityAt = now;
         // Writes seen before the lock was held make the session HeldDirty straight away.
         State = HasWrites ? SessionState.HeldDirty : SessionState.Held;
-        LastActivityAt = now;
     }
 
     /// <summary>

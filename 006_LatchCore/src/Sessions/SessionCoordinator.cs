@@ -49,7 +49,13 @@ public sealed class SystemLocalFileState : ILocalFileState
     {
         try
         {
-            return File.Exists(path);
+            // File.Exists answers false when it cannot look; GetAttributes throws instead, and
+            // only "not found" means the file is gone.
+            return !File.GetAttributes(path).HasFlag(FileAttributes.Directory);
+        }
+        catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException)
+        {
+            return false;
         }
         catch
         {

@@ -114,7 +114,7 @@ public sealed class SessionManager
     /// <summary>Pauses or resumes Latch for one user without touching the machine-wide setting.</summary>
     /// <remarks>
     /// Pausing ends the user's sessions at once: sessions holding a lock are ended as on close, the rest
-    /// are dropped.
+    /// are dropped; one still acquiring is ended as its acquire completes.
     /// </remarks>
     public async Task SetPausedAsync(string ownerSid, bool paused, CancellationToken ct = default)
     {
@@ -136,6 +136,11 @@ public sealed class SessionManager
         // flag is already set, so no new events for this user can start sessions during the loop.
         foreach (var session in SessionsFor(ownerSid))
         {
+            if (session.State == SessionState.Acquiring)
+            {
+                // No lock is held yet; the acquire in flight ends the session once it has one.
+                continue;
+            }
             if (session.HoldsLock)
             {
                 await EndSessionAsync(session, ct).ConfigureAwait(false);
@@ -529,6 +534,11 @@ public sealed class SessionManager
                 _log.LogInformation("Locked {Path} ({Origin}) triggered by {Trigger}",
                     session.DocumentPath, origin, session.Trigger);
                 await RecordHeldAsync(session, platform, result.Identity, ct).ConfigureAwait(false);
+                // The user paused while this acquire was in flight: end it as the pause ended the rest.
+                if (IsPaused(session.OwnerSid) && session.HoldsLock)
+                {
+                    await EndSessionAsync(session, ct).ConfigureAwait(false);
+                }
             }
             else if (result is { Reason: AcquireFailureReason.TransportOrUnknown } && session.HasWrites
                 && session.TransientAcquireFailures < MaxTransientAcquireRetries)

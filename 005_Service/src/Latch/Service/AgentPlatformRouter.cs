@@ -85,13 +85,15 @@ public sealed class RemoteAgentPlatform : ISyncPlatform
     {
         var response = await SendAsync(new PlatformRequest(_pipe.NextRequestId(), PlatformOperation.GetIdentity, null, known.ItemId, null, null, null), ct).ConfigureAwait(false);
 
-        // Outage, not absence: a missing answer must not read as the item
-        // being gone.
-        if (response is null)
+        // Outage, not absence: a missing answer, or one reporting that the agent's own lookup
+        // failed, must not read as the item being gone.
+        if (response is null || !response.Succeeded)
         {
             // Throwing keeps a caller from releasing or forgetting a lock just because the agent
-            // was briefly unreachable.
-            throw new AgentUnavailableException($"the agent did not answer {PlatformOperation.GetIdentity} for item {known.ItemId}");
+            // was briefly unreachable or could not look.
+            throw new AgentUnavailableException(response is null
+                ? $"the agent did not answer {PlatformOperation.GetIdentity} for item {known.ItemId}"
+                : $"the agent could not look up item {known.ItemId}: {response.FailureReason} {response.Detail}");
         }
         return ToIdentity(response);
     }

@@ -182,12 +182,21 @@ public sealed class LatchWorker : BackgroundService
                 }
                 else
                 {
-                    await _sessions.HandleAsync(outcome, ct).ConfigureAwait(false);
-                    // Events with no attributed user still update sessions but push nothing,
-                    // because a snapshot is addressed to one user's agent.
-                    if (evt.UserSid is { } sid)
+                    try
                     {
-                        await PushStatusAsync(sid, ct).ConfigureAwait(false);
+                        await _sessions.HandleAsync(outcome, ct).ConfigureAwait(false);
+                        // Events with no attributed user still update sessions but push nothing,
+                        // because a snapshot is addressed to one user's agent.
+                        if (evt.UserSid is { } sid)
+                        {
+                            await PushStatusAsync(sid, ct).ConfigureAwait(false);
+                        }
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        // One event's failure must not end the pump, which every user's detection
+                        // depends on.
+                        _log.LogError(ex, "Handling {Kind} on {Path} failed", evt.Kind, outcome.DocumentPath);
                     }
                 }
             }
