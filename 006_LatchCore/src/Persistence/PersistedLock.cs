@@ -7,8 +7,8 @@ using Latch.Core.Sessions;
 namespace Latch.Core.Persistence;
 
 /// <summary>
-/// Durable lock record (doc 04 §4.2 lock table). Replaces the on-disk lock-file
-/// contract (b2, #63): a per-user SQLite store under ApplicationData, because
+/// Durable lock record (the lock table). Replaces the on-disk lock-file
+/// contract: a per-user SQLite store under ApplicationData, because
 /// the lock file was user-writable (an ACL grant exfiltrated a colleague's
 /// pending locks) and regenerable (a recursive writable scan destroyed them).
 /// </summary>

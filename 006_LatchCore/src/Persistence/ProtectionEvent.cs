@@ -4,7 +4,7 @@ using Latch.Core.Sessions;
 namespace Latch.Core.Persistence;
 
 /// <summary>
-/// One lock-holding session ended (appended 2026-05-17, doc 04 §10.4).
+/// One lock-holding session ended.
 /// Observability only: the Files-vs-Office trial's scorecard is counted from
 /// this record (was the session covered at all, and for how long), sourced
 /// from the agent that owns the files rather than inferred from client-side

@@ -5,13 +5,13 @@ using Microsoft.Data.Sqlite;
 namespace Latch.Core.Persistence;
 
 /// <summary>
-/// The operator's protection record (issue #23), durable across restarts — the same
-/// well-known <c>latch.db</c> the operator log lives in (ADR-0016).
+/// The operator's protection record, durable across restarts — the same
+/// well-known <c>latch.db</c> the operator log lives in.
 ///
 /// <para>Two tiers, deliberately different:
 /// <list type="bullet">
 /// <item><description>The <b>recent-activity list is bounded</b> (<see cref="RecentLimit"/>
-/// rows). Idle retirement (#40) leaves thousands of history rows; the last-10/20-protected-
+/// rows). Idle retirement leaves thousands of history rows; the last-10/20-protected-
 /// sessions read model must never query that volume — it reads a tiny rolling window
 /// instead.</description></item>
 /// <item><description>The <b>per-owner rolling window</b> is an aggregate over a fixed
@@ -19,19 +19,19 @@ namespace Latch.Core.Persistence;
 /// window are loaded at startup and then maintained in memory on every append, so reads
 /// never touch SQL; the window rotates on its own as days pass, with no completion
 /// triggering a read path. Rows older than <see cref="RetentionDays"/> are pruned on
-/// startup and, on a slow cadence, on the append path (#40).</description></item>
+/// startup and, on a slow cadence, on the append path.</description></item>
 /// </list></para>
 ///
 /// <para><b>No global cardinal assumption</b> — every query and aggregate is per
-/// <c>owner_sid</c>, so a second console account records and reports its own history (#23).
-/// Single-writer by design (ADR-0014); internal synchronisation is a backstop.</para>
+/// <c>owner_sid</c>, so a second console account records and reports its own history.
+/// Single-writer by design; internal synchronisation is a backstop.</para>
 /// </summary>
 public sealed class SqliteProtectionHistory : IProtectionHistory
 {
     /// <summary>Most recent protected sessions surfaced per owner (the operator panel list).</summary>
     public const int RecentLimit = 20;
 
-    /// <summary>Width of the automatic per-owner protection window, in days (#23).</summary>
+    /// <summary>Width of the automatic per-owner protection window, in days.</summary>
     public const int WindowDays = 7;
 
     /// <summary>
@@ -50,7 +50,7 @@ public sealed class SqliteProtectionHistory : IProtectionHistory
     private readonly TimeProvider _clock;
     /// <summary>
     /// Owner keys compare case-insensitively, so SIDs that differ only in letter case share one
-    /// window. The loader on line 106 uses the same comparer.
+    /// window. The loader in InitialiseAsync uses the same comparer.
     /// </summary>
     private readonly Dictionary<string, OwnerWindow> _windows = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _gate = new();
@@ -69,7 +69,7 @@ public sealed class SqliteProtectionHistory : IProtectionHistory
         _clock = clock ?? TimeProvider.System;
     }
 
-    /// <summary>Rows loaded at the last startup prime — for the operator log line (#23/#24).</summary>
+    /// <summary>Rows loaded at the last startup prime — for the operator log line.</summary>
     public int LoadedSessions { get; private set; }
 
     /// <summary>Primes the in-memory windows from the durable table. Call once at startup.</summary>
@@ -179,7 +179,7 @@ public sealed class SqliteProtectionHistory : IProtectionHistory
                 window.Add(completed, LocalDayOf(completed.ReleasedAt));
             }
 
-            // Pruning rides the append path (#40) — the history table still accrues an idle
+            // Pruning rides the append path — the history table still accrues an idle
             // row on every retirement, and nothing else bounded it within a running session.
             // Amortised (every Nth append, not every one) to keep the write path cheap.
             if (Interlocked.Increment(ref _appendsSincePrune) >= PruneEveryAppends)
@@ -214,7 +214,7 @@ public sealed class SqliteProtectionHistory : IProtectionHistory
             if (!_windows.TryGetValue(ownerSid, out var window))
                 return ProtectionSummary.Empty;
 
-            // Age out anything beyond the window before reading (#23).
+            // Age out anything beyond the window before reading.
             window.Prune(earliest, _clock.GetUtcNow().AddDays(-WindowDays));
             return window.ToSummary(today, earliest);
         }
@@ -233,7 +233,7 @@ public sealed class SqliteProtectionHistory : IProtectionHistory
 
     // The write-path pragmas (journal_mode=WAL, synchronous=FULL) are applied on every
     // connection: synchronous is a per-connection setting, and History owns latch.db on its
-    // own (ADR-0016) and does not rely on startup ordering having set either.
+    // own and does not rely on startup ordering having set either.
     private async Task<SqliteConnection> OpenAsync(CancellationToken ct)
     {
         var connection = new SqliteConnection(_connectionString);

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace Latch.Core.Platforms;
 
 /// <summary>
-/// Budgets for inbound agent requests (#37). A request handler awaits work
+/// Budgets for inbound agent requests. A request handler awaits work
 /// proportional to remote state (a save blocks on remote state moving,
 /// folder creation on creating a whole folder chain) and embedder callbacks,
 /// so an un-budgeted handler let a hung callback or a dead service connection
@@ -39,8 +39,8 @@ public static class AgentRequestBound
     /// faults on its own (observed so an unobserved fault cannot take the
     /// process down).
     ///
-    /// The terminal semantics are deliberately <b>abandon, not cancel</b>
-    /// (#117): the late-drive race (#96) means abandonment is what makes a
+    /// The terminal semantics are deliberately <b>abandon, not cancel</b>:
+    /// the late-drive race means abandonment is what makes a
     /// request that missed its deadline visibly Unconfirmed across the
     /// 25s/30s boundary instead of silently completing work the client has
     /// already declared unconfirmed. For a drive the client may still see
@@ -49,11 +49,11 @@ public static class AgentRequestBound
     /// servicing finished drives and releases one only on confirmation or on
     /// the next drive, which strictly supersedes it. The detached task can
     /// leak per timeout, but that is the established abandon-on-timeout
-    /// choice; until #117 the drive was forfeited outright, which starved
+    /// choice; before it the drive was forfeited outright, which starved
     /// every other request behind it at the connection limit.
     ///
     /// Only the wait is budgeted. Cancelling mid-operation is a safety
-    /// decision that needs the resource-audit treatment (#39) — a cancel
+    /// decision that needs the resource-audit treatment — a cancel
     /// between a sync acquire and commit must not leak the mutex — so it
     /// lands separately once cancellation is threaded through draining.
     /// </summary>

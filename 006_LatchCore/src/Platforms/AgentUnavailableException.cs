@@ -7,7 +7,7 @@ namespace Latch.Core.Platforms;
 /// link cannot be established or used. The reason rides along so a
 /// pin-to-decision request that could not be decided (the service had no reader
 /// session for the user and never opened one) says so in its refusal instead of
-/// reporting a generic "agent unavailable" (#54).
+/// reporting a generic "agent unavailable".
 /// </summary>
 public sealed class AgentUnavailableException : Exception
 {

@@ -89,7 +89,7 @@ public sealed class SingleUserPlatformRouter : ISyncPlatformRouter
 
 /// <summary>
 /// Counts consecutive platform failures so a session can mark its backing
-/// handle Degraded after a threshold (doc 04 §4.9).
+/// handle Degraded after a threshold.
 /// </summary>
 public sealed class PlatformFailureTracker
 {
@@ -104,8 +104,8 @@ public sealed class PlatformFailureTracker
     public PlatformFailureTracker(int threshold = 5)
     {
         // Below 1 the streak could never exceed the count (empty streaks no
-        // longer count — CompletesEmptyStream), or would trip on the first
-        // successful save. The DD06 default is 5.
+        // longer count), or would trip on the first
+        // successful save. The default is 5.
         if (threshold < 1)
             throw new ArgumentOutOfRangeException(nameof(threshold), "a threshold below 1 would trip on the first success");
         _threshold = threshold;

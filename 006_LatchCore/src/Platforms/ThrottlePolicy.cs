@@ -6,11 +6,11 @@ using System.Net.Http.Headers;
 namespace Latch.Core.Platforms;
 
 /// <summary>
-/// Pure throttle policy (graph-api-contract.md §1.9 retry subset). 429 and
+/// Pure throttle policy. 429 and
 /// 503 are retryable for every operation; Retry-After maps to
 /// IBackoffScheduler.DelayAsync.
 ///
-/// Deliberately not a DelegatingHandler: §1.9 requires the Binding-edit PUT
+/// Deliberately not a DelegatingHandler: the Binding-edit PUT has
 /// to re-check its precondition after a throttle retry before PUTting
 /// again, and it cannot be buffered (the lease stream is consumed), so the
 /// &lt;=5-attempt loop lives in SpacesAccount, whose retry granularity is
@@ -18,7 +18,7 @@ namespace Latch.Core.Platforms;
 /// </summary>
 public static class ThrottlePolicy
 {
-    /// <summary>Initial attempt plus 4 retries, per §1.9.</summary>
+    /// <summary>Initial attempt plus 4 retries.</summary>
     public const int MaxAttempts = 5;
 
     /// <summary>

@@ -6,7 +6,7 @@ namespace Latch.Core.Sessions;
 
 /// <summary>
 /// Keeps an agent running for every interactive user signed in at SYSTEM scope whose visible
-/// items are still unprotected. This closes debt 19 — a user signed in at the moment of an
+/// items are still unprotected. This closes the upgrade gap — a user signed in at the moment of an
 /// in-place upgrade had no agent at all until their next sign-in — and it does so through the
 /// service's own health check rather than asking Windows a question.
 /// </summary>
@@ -88,7 +88,7 @@ public sealed class AgentStarter
     /// Takes SIDs rather than listing <c>SystemSessionEnrollmentSource</c> itself, for the same
     /// reason <see cref="HealthFeed.Write"/> does: that source consumes a single-use
     /// <c>IAsyncEnumerable</c>, and this method runs inside it. The full list is wanted here
-    /// regardless of which user raised the report, because debt 19 means the agent that cannot
+    /// regardless of which user raised the report, because of the upgrade gap the agent that cannot
     /// act right now is not necessarily one that ran for this report.
     /// </remarks>
     public int Consider(IEnumerable<string> unprotectedSids)
@@ -145,7 +145,7 @@ public sealed class AgentStarter
                 started++;
                 _log.LogWarning(
                     "Started the Latch agent for {Sid} (attempt {Attempt}): they were signed in "
-                    + "with no agent able to act, which is the upgrade gap in debt 19. {Detail}",
+                    + "with no agent able to act, which is the upgrade gap. {Detail}",
                     sid,
                     attempt,
                     detail);

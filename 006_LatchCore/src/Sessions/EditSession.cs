@@ -214,7 +214,7 @@ public sealed class EditSession
     /// <summary>
     /// Consecutive acquires that failed without an HTTP response. An <c>HttpRequestException</c>
     /// means the call <b>never completed</b>: no response, no status code, nothing about what the
-    /// server did on the far side. Unbounded retry on exactly that signature is debt 10's mistake
+    /// server did on the far side. Unbounded retry on exactly that signature is a known mistake
     /// in client form, a save loop against an SSO-broken SharePoint answering the same way.
     /// </summary>
     public int TransientAcquireFailures { get; private set; }
