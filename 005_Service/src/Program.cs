@@ -69,7 +69,7 @@ internal class Program
         fileLogs.CreateLogger("Latch.ProtectionHistory").LogInformation(
             "Protection history: {Count} finished session(s) in the last {Days} days",
             protectionHistory.LoadedSessions,
-            7);
+            SqliteProtectionHistory.WindowDays);
 
         builder.Services.AddSingleton<IInteractiveSessionProvider>(new WtsInteractiveSessions());
 

@@ -4,9 +4,9 @@ namespace Latch.Core.Persistence;
 /// A single number's-worth of the dashboard's history band: what Archive shows a user about the
 /// write-backs Latch has been keeping for them — nothing raw, nothing sensitive, just
 /// "your edits are safe" (protected/lost counts) and when the last one landed. "Protected" here
-/// means the write-back either completed (<see cref="ProtectionOutcome.Completed"/>) or was
+/// means the write-back either completed (<see cref="ProtectionOutcome.CheckedIn"/>) or was
 /// deliberately abandoned because the other side was deleted/moved and a fresh copy exists
-/// (<see cref="ProtectionOutcome.NothingToWriteBack"/>) — in both cases the user's file was not lost.
+/// (<see cref="ProtectionOutcome.Discarded"/>) — in both cases the user's file was not lost.
 /// <see cref="LostLast7Days"/> counts the gaps that are actually worth worrying about.
 /// </summary>
 public sealed record ProtectionSummary(

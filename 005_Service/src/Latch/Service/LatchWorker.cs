@@ -301,7 +301,7 @@ public sealed class LatchWorker : BackgroundService
                 {
                     _log.LogDebug(
                         "Sync root {Path} was not discovered this time; keeping it until it has been absent {Misses} consecutive times",
-                        root.LocalPath, 3);
+                        root.LocalPath, SyncRootWatcher.DefaultMissesBeforeDrop);
                 }
                 return;
         }
@@ -317,7 +317,7 @@ public sealed class LatchWorker : BackgroundService
         {
             _log.LogInformation(
                 "No longer watching {Path}: absent from {Misses} consecutive discoveries",
-                root.LocalPath, 3);
+                root.LocalPath, SyncRootWatcher.DefaultMissesBeforeDrop);
         }
 
         foreach (var change in result.OwnerChanges)
