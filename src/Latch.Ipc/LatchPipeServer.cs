@@ -195,7 +195,7 @@ public sealed class LatchPipeServer : IAsyncDisposable
             return socket;
         }
         return NamedPipeServerStreamAcl.Create(
-                    "latch.service",
+                    LatchPipe.PipeName,
                     PipeDirection.InOut,
                     MaxInstances,
                     PipeTransmissionMode.Byte,
