@@ -84,7 +84,7 @@ public sealed class LatchWorker : BackgroundService
         _policy = policy;
         // The starter is handed the construction time; AtServiceStart measures its startup window
         // from this moment, not from when ExecuteAsync begins.
-        _agentStarter = new AgentStarter(options, agentLauncher, DateTimeOffset.UtcNow, null, (Microsoft.Extensions.Logging.ILogger?)log);
+        _agentStarter = new AgentStarter(options, agentLauncher, DateTimeOffset.UtcNow, null, log);
         _manifests = manifests;
         (_installedVersion, _versionDisagreement) = InstalledVersion.Resolve();
         _options = options;
@@ -507,8 +507,7 @@ public sealed class LatchWorker : BackgroundService
             // it, so the line repeats every 450 ticks, about fifteen minutes.
             if (Roots.Count == 0)
             {
-                int ticks = ++_ticksSinceNoRootsLine;
-                if (ticks >= NoRootsLineEveryTicks)
+                if (++_ticksSinceNoRootsLine >= NoRootsLineEveryTicks)
                 {
                     ReportIfWatchingNothing();
                 }
