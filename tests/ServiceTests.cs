@@ -89,7 +89,7 @@ public class ServiceTests
 
         await service.SendAsync(new SetPaused(false));
         await service.Until(() => service.Latest is { Enabled: true });
-        Assert.Contains(service.Log, l => l.Contains($"Latch resumed for {ServiceHarness.User}"));
+        await service.Until(() => service.Log.Any(l => l.Contains($"Latch resumed for {ServiceHarness.User}")));
     }
 
     [Fact]
@@ -150,6 +150,6 @@ public class ServiceTests
         Assert.Contains(service.Log, l => l.Contains($"Now watching {service.Root}"));
         Assert.Contains(service.Log, l => l.Contains("UNPROTECTED: someone-else is signed in, but no Latch agent"));
         Assert.Contains(service.Log, l => l.Contains("Could not start the Latch agent for someone-else (attempt 1 of 3): no command"));
-        Assert.Contains(service.Log, l => l.StartsWith("Warning: A newer Latch is available: 9.0.0 (this machine has 1.0.0)"));
+        await service.Until(() => service.Log.Any(l => l.StartsWith("Warning: A newer Latch is available: 9.0.0 (this machine has 1.0.0)")));
     }
 }
